@@ -212,7 +212,7 @@ public partial class MainForm : Form
             _fullscreen = false;
             Logger.Log("操作", Actor, "退出全屏", null);
         }
-        _btnFull.Text = "⛶ " + (_fullscreen ? Lang.T("") : Lang.T(""));
+        _btnFull.Text = "⛶ " + (_fullscreen ? Lang.T("ExitFull") : Lang.T("Fullscreen"));
     }
 
     private string MethodsPath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MoistureLinkNeo", "methods.json");

@@ -187,10 +187,10 @@ public partial class MainForm : Form
 
         dispCard = NewCard();
         dispCard.Controls.Add(new Caption(dispCard, Lang.T("Display")));
-        _btnFull2 = MakeBtn("⛶ " + Lang.T(""), C_PRIMARY_BG, C_PRIMARY_DK, 160, 38);
+        _btnFull2 = MakeBtn("⛶ " + Lang.T("Fullscreen"), C_PRIMARY_BG, C_PRIMARY_DK, 160, 38);
         _btnFull2.Location = new Point(22, 44);
         _btnFull2.Click += (_, _) => ToggleFullscreen();
-        _chkStartFull = new CheckBox { Text = Lang.T(""), Font = new Font(Lang.UIFont, 9.5f), ForeColor = C_TEXT, AutoSize = true, Location = new Point(22, 96), BackColor = Color.Transparent };
+        _chkStartFull = new CheckBox { Text = Lang.T("StartFull"), Font = new Font(Lang.UIFont, 9.5f), ForeColor = C_TEXT, AutoSize = true, Location = new Point(22, 96), BackColor = Color.Transparent };
         _chkStartFull.CheckedChanged += (_, _) => { _startFull = _chkStartFull.Checked; SaveConfig(); };
         _chkStartFull.Checked = _startFull;
         dispCard.Controls.Add(_btnFull2); dispCard.Controls.Add(_chkStartFull);

@@ -367,7 +367,6 @@ public partial class MainForm : Form
     }
 
     /// <summary>按实际屏幕 DPI 计算行1 基线 bl = 138 - descent - 6×DPI/96（同时记录 DPI 因子供字形测量使用）。</summary>
-    private bool _heroAdjDone;
     private void AdjustHeroBaseline()
     {
         // This runs once, and only after the window handle exists, because CreateGraphics needs

@@ -3,10 +3,6 @@ using System.ComponentModel;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO.Ports;
-using MoistureLinkNeo.Backup;
-using MoistureLinkNeo.Calib;
-using MoistureLinkNeo.Export;
-using MoistureLinkNeo.Qr;
 
 namespace MoistureLinkNeo;
 

@@ -12,7 +12,7 @@ namespace MoistureLinkNeo {
             var bar = new Panel { Dock = DockStyle.Top, Height = 100, BackColor = C_BG };
             _btnNewMeth = MakeBtn(Lang.T("MethNew"), Color.White, C_TEXT, 84, 34); _btnNewMeth.Location = new Point(4, 10); _btnNewMeth.Click += (s, e) => NewMethod();
             _btnRenameMeth = MakeBtn(Lang.T("MethRename"), Color.White, C_TEXT, 100, 34); _btnRenameMeth.Location = new Point(96, 10); _btnRenameMeth.Click += (s, e) => RenameMethod();
-            _txtMethSearch = new TextBox { Font = new Font(Lang.UIFont, 9.5f), Size = new Size(200, 28), Location = new Point(212, 11), MaxLength = 50, PlaceholderText = Lang.T("MethSearch") };
+            _txtMethSearch = new TextBox { Font = new Font(Lang.UIFont, 9.5f), Size = new Size(200, 28), Location = new Point(212, 11), MaxLength = 50 };
             // A new query starts from the first page so the user never lands on a page past the
             // end of the results.
             _txtMethSearch.TextChanged += (s, e) => { _methPage = 0; RefreshMethodList(); };

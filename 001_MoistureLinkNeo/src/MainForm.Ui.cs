@@ -257,9 +257,9 @@ namespace MoistureLinkNeo
             _btnShot.Text = "📷 " + Lang.T("SaveImage");
             _btnReport.Text = "🖨 " + Lang.T("PdfReport");
             if (_btnSaveExcel != null) _btnSaveExcel.Text = "💾 " + Lang.T("SaveExcel");
-            _btnFull.Text = "⛶ " + (_fullscreen ? Lang.T("") : Lang.T(""));
-            _btnFull2.Text = "⛶ " + (_fullscreen ? Lang.T("") : Lang.T(""));
-            _chkStartFull.Text = Lang.T("");
+            _btnFull.Text = "⛶ " + (_fullscreen ? Lang.T("ExitFull") : Lang.T("Fullscreen"));
+            _btnFull2.Text = "⛶ " + (_fullscreen ? Lang.T("ExitFull") : Lang.T("Fullscreen"));
+            _chkStartFull.Text = Lang.T("StartFull");
             if (_btnLog != null) _btnLog.Text = "📁 " + Lang.T("OpenLogFolder");
             if (_btnSaveData != null) _btnSaveData.Text = "💾 " + Lang.T("SaveData");
             if (_btnUpLog != null) _btnUpLog.Text = "⬆ " + Lang.T("UploadLog");
@@ -352,7 +352,6 @@ namespace MoistureLinkNeo
 
         // Buttons are sized from their text and lined from right → left
         // so connect / fullscreen / refresh each get a fixed slot.
-        private bool _layoutBusy=false;
         private void LayoutHeader()
         {
             if (_lblPageTitle==null || _lblPageTitle.Parent==null || _layoutBusy) return; _layoutBusy=true;

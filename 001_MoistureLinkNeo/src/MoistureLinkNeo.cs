@@ -11,12 +11,9 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using MoistureLinkNeo;
-using QuestPDF.Drawing;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using CA = MoistureLinkNeo.CaliBitsAscii;
-using static MoistureLinkNeo.PortDefs;
 
 namespace MoistureLinkNeo
 {

@@ -321,9 +321,9 @@ public class TrendChart : Control
                 {
                     g.DrawLine(pen, prev.Value, p1);
                     // A vertical stroke is drawn only when the column spread exceeds half a pixel.
-                    if (MathF.Abs(mn[c] - mx[c]) > 0.5f) g.DrawLine(pen, p1, p2);
+                    if (Math.Abs(mn[c] - mx[c]) > 0.5f) g.DrawLine(pen, p1, p2);
                 }
-                else if (MathF.Abs(mn[c] - mx[c]) > 0.5f) g.DrawLine(pen, p1, p2);
+                else if (Math.Abs(mn[c] - mx[c]) > 0.5f) g.DrawLine(pen, p1, p2);
                 prev = p2;
             }
         }
