@@ -27,6 +27,13 @@ namespace MoistureLinkNeo.Tests
             {
                 try
                 {
+                    // Mono's WindowsFormsSynchronizationContext posts every await continuation to
+                    // one static control made on the first UI thread of the process; from the
+                    // second AppHost on they would never run. Each UI thread gets its own.
+                    var marshal = new Control();
+                    marshal.CreateControl();
+                    WindowsFormsSynchronizationContext.AutoInstall = false;
+                    SynchronizationContext.SetSynchronizationContext(new UiContext(marshal));
                     h.Form = new MainForm();
                     h.Form.Shown += (s, e) => h._shown.Set();
                     Application.Run(h.Form);
@@ -39,6 +46,15 @@ namespace MoistureLinkNeo.Tests
             if (err != null) throw new Exception("MainForm failed to start", err);
             if (dismissNotice) h.CloseDialogs(3000);
             return h;
+        }
+
+        private sealed class UiContext : SynchronizationContext
+        {
+            private readonly Control _c;
+            public UiContext(Control c) { _c = c; }
+            public override void Post(SendOrPostCallback d, object state) { try { _c.BeginInvoke(d, state); } catch (Exception) { } }
+            public override void Send(SendOrPostCallback d, object state) => _c.Invoke(d, state);
+            public override SynchronizationContext CreateCopy() => this;
         }
 
         /// <summary>Points ApplicationData and LocalApplicationData at dir (Mono reads XDG_*).</summary>
@@ -97,10 +113,14 @@ namespace MoistureLinkNeo.Tests
             var dl = DateTime.UtcNow.AddMilliseconds(ms);
             while (DateTime.UtcNow < dl && Dialogs().Count == 0) Thread.Sleep(100);
             foreach (var d in Dialogs())
-                Ui(() => { texts.Add(d.Text + "\n" + string.Join("\n", AllText(d))); d.DialogResult = DialogResult.OK; d.Close(); });
+                Ui(() => { texts.Add(d.Text + "\n" + BoxText(d) + string.Join("\n", AllText(d))); d.DialogResult = DialogResult.OK; d.Close(); });
             Thread.Sleep(200);
             return texts;
         }
+
+        /// <summary>Mono's MessageBox draws its text itself (no Label): it is in msgbox_text.</summary>
+        private static string BoxText(Form d) =>
+            d.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(d) is string s ? s + "\n" : "";
 
         private static IEnumerable<string> AllText(Control c)
         {

@@ -246,7 +246,7 @@ public partial class MainForm : Form
         if (page == 4) LayoutSettings();
         if (page == 3) Logger.Log("操作", Actor, "进入测试方法库", null);
         if (toCalib) Logger.Log("校准", Actor, "进入校准模块", null);
-        if (page == 1) { _ = ReadStageAllAsync(); }
+        if (page == 1) { ReadStageAllAsync(); }
     }
 
     private RoundedButton MakeBtn(string text, Color back, Color fore, int w, int h) => new() {

@@ -524,7 +524,7 @@ public partial class MainForm : Form
                 Font = new Font(Lang.UIFont, 9f, FontStyle.Bold),
                 SelectionBackColor = Color.FromArgb(0xF4, 0xF7, 0xF5), SelectionForeColor = C_PRIMARY_DK
             },
-            DefaultCellStyle = new DataGridViewCellStyle { BackColor = Color.White, ForeColor = C_TEXT, SelectionBackColor = C_PRIMARY_BG, SelectionForeColor = C_PRIMARY_DK },
+            DefaultCellStyle = new DataGridViewCellStyle { Font = new Font(Lang.UIFont, 9f), BackColor = Color.White, ForeColor = C_TEXT, SelectionBackColor = C_PRIMARY_BG, SelectionForeColor = C_PRIMARY_DK },
             ColumnHeadersHeight = 38, RowTemplate = { Height = 34 }
         };
         _grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.Single;

@@ -68,6 +68,7 @@ namespace MoistureLinkNeo
                 if (Protocol.ValidateResponse(frame, frameLen))
                 {
                     dc.LastRx = DateTime.Now;
+                    if (dc == _active) _lastRx = dc.LastRx;   // UpdateCommState reads the active mirror
                     byte[] data = frame.Skip(6).Take(frameLen - 8).ToArray();
                     // 非活动设备：只做后台采集并更新副上下文，绝不操作界面
                     if (dc != _active) { IngestBackground(dc, frame, cmd, data); continue; }
