@@ -4,5 +4,6 @@
 set -e
 export DEBIAN_FRONTEND=noninteractive
 apt-get update -qq
-apt-get install -y -qq mono-complete xvfb xauth socat poppler-utils fonts-droid-fallback fonts-dejavu-core \
+apt-get install -y -qq mono-complete xvfb xauth socat poppler-utils fonts-droid-fallback fonts-dejavu-core fonts-nanum \
     python3-aiosmtpd openssl ca-certificates imagemagick >/dev/null
+bash "$(dirname "$0")/mail/setup.sh"

@@ -78,6 +78,7 @@ namespace MoistureLinkNeo.Tests
             Assert.True(AppHost.WaitFor(() => h.Ui(() => h.Field<DataGridView>("_grid").Rows.Count) >= 2, 5000));
             Assert.Equal("-", h.Ui(() => h.Field<DataGridView>("_grid").Rows[1].Cells[2].Value as string));
             Assert.Single(h.Field<List<HistoryRecord>>("_history"));
+            Assert.Empty(h.Dialogs());                                        // no error box from painting the page
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace MoistureLinkNeo.Tests
             var li = License.Init();
             Assert.Equal((LicStatus.Trial, 29, "no_license"), (li.Status, li.TrialDaysLeft, li.ErrKey));
             Assert.Contains(today.ToString("yyyy-MM-dd"), File.ReadAllText(License.StatePath));
-            using (var k = Registry.CurrentUser.OpenSubKey(RegPath)) Assert.Contains("\"runs\":1", (string)k.GetValue("st"));
+            using (var k = Registry.CurrentUser.OpenSubKey(RegPath)) Assert.Contains("\"first\":\"" + today.ToString("yyyy-MM-dd"), (string)k.GetValue("st"));
             Assert.Equal(LicStatus.Trial, License.Init().Status);      // the next run keeps the same first day
 
             // First run 31 days ago, kept only in the registry: deleting lic.state does not restart the trial.

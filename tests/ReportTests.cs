@@ -21,12 +21,12 @@ namespace MoistureLinkNeo.Tests
         {
             Form dlg = null;
             Assert.True(AppHost.WaitFor(() => (dlg = h.Dialogs().FirstOrDefault(f => f.GetType().Name == "DialogForm")) != null), "no save dialog");
-            h.Ui(() =>
+            h.Form.BeginInvoke(new Action(() =>
             {
                 var box = All(dlg).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown && c.Text.Contains("_20"));
                 box.Text = path;
                 ((Button)dlg.AcceptButton).PerformClick();
-            });
+            }));
             Assert.True(AppHost.WaitFor(() => File.Exists(path) && h.Dialogs().Any(f => f.GetType().Name != "DialogForm"), 20000), "nothing written to " + path);
             return string.Join("\n", h.CloseDialogs(2000));
         }
@@ -42,7 +42,8 @@ namespace MoistureLinkNeo.Tests
             return text.Split('\f').Where(s => s.Trim().Length > 0).ToArray();
         }
 
-        public static string Tmp(string ext) => Path.Combine(Path.GetTempPath(), "mln-rep-" + Guid.NewGuid().ToString("N") + ext);
+        /// <summary>A new file name in the test's own data folder.</summary>
+        public static string Tmp(AppHost h, string ext) => Path.Combine(h.Dir, "export-" + Guid.NewGuid().ToString("N") + ext);
     }
 
     /// <summary>One demo run (settings check box, ticks as the demo timer makes them), timed stop
@@ -71,7 +72,7 @@ namespace MoistureLinkNeo.Tests
         {
             var live = h.Field<List<MainForm.LiveSample>>("_live");
             Assert.True(live.Count > 60);
-            string pdf = Export.Tmp(".pdf");
+            string pdf = Export.Tmp(h, ".pdf");
             Export.Begin(h, "_btnReport");
             Assert.Contains(pdf, Export.SaveAs(h, pdf));
 
@@ -99,7 +100,7 @@ namespace MoistureLinkNeo.Tests
         {
             var live = h.Field<List<MainForm.LiveSample>>("_live");
             Assert.True(h.Ui(() => h.Field<Control>("_btnSaveData").Visible));
-            string xlsx = Export.Tmp(".xlsx"), csv = Export.Tmp(".csv");
+            string xlsx = Export.Tmp(h, ".xlsx"), csv = Export.Tmp(h, ".csv");
             Export.Begin(h, "_btnSaveData");
             Assert.Contains(live.Count + " rows", Export.SaveAs(h, xlsx));
             using (var fs = File.OpenRead(xlsx))
@@ -147,7 +148,7 @@ namespace MoistureLinkNeo.Tests
             var t0 = DateTime.Now;
             var live = Enumerable.Range(0, 1001).Select(i => new MainForm.LiveSample { Time = t0.AddSeconds(i), RunSec = i, Weight = 5 - i / 1000.0, Moisture = i / 50.0, Solid = 100 - i / 50.0, Temp = 105 }).ToList();
             h.Ui(() => h.Field<List<MainForm.LiveSample>>("_live").AddRange(live));
-            string pdf = Export.Tmp(".pdf");
+            string pdf = Export.Tmp(h, ".pdf");
             Export.Begin(h, "ExportReportPdf");
             Export.SaveAs(h, pdf);
             string all = string.Join("\n", Export.PdfPages(pdf));
@@ -169,7 +170,7 @@ namespace MoistureLinkNeo.Tests
                 new HistoryRecord { Index = 2 },   // empty slot
             };
             foreach (var r in recs) h.Call("OnHistoryRecord", r);
-            string xlsx = Export.Tmp(".xlsx");
+            string xlsx = Export.Tmp(h, ".xlsx");
             Export.Begin(h, "_btnExport");
             Export.SaveAs(h, xlsx);
             using var fs = File.OpenRead(xlsx);

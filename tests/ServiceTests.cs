@@ -41,18 +41,17 @@ namespace MoistureLinkNeo.Tests
 
             // Manual check (the settings page button) → UpdateForm → download, verify, extract, per-file check.
             Assert.True(AppHost.WaitFor(() => !h.Field<bool>("_updBusy"), 15000), "start-up check still busy");
-            h.Call("CheckUpdate", false);
+            h.Form.BeginInvoke(new Action(() => h.Call("CheckUpdate", false)));   // as the button's click: the dialog is modal
             var dlg = h.WaitDialog<UpdateForm>();
-            h.Ui(() => UiX.Click(UiX.Get<Control>(dlg, "_btnPrimary")));
+            h.Form.BeginInvoke(new Action(() => UiX.Click(UiX.Get<Control>(dlg, "_btnPrimary"))));
             Assert.True(AppHost.WaitFor(() => h.Ui(() => UiX.Get<bool>(dlg, "_readyToApply")), 20000),
                 "not ready: " + h.Ui(() => UiX.Get<Control>(dlg, "_lblPhase").Text));
             string stage = h.Ui(() => UiX.Get<string>(dlg, "_stage"));
             Assert.Equal("v3.12.3", File.ReadAllText(Path.Combine(stage, "readme.txt")));
 
-            // Apply. The test process can't exit and its ExecutablePath is the test host, so the
-            // terminal to replace is a real one running from a copy of the program folder, with the
-            // same data folder; LaunchUpdater gets what ApplyAndExit passes (stage, folder, exe,
-            // pid, updater.log) and the terminal is then ended in place of Application.Exit.
+            // Apply: this process can't exit and its ExecutablePath is the test host, so the one
+            // replaced is a terminal running from a copy of the program folder (same data folder).
+            // LaunchUpdater gets what ApplyAndExit passes; killing it stands for Application.Exit.
             string app = Path.Combine(_root, "app");
             Directory.CreateDirectory(app);
             foreach (var f in Directory.GetFiles(bin).Where(f => Regex.IsMatch(f, @"\.(dll|exe|config)$")))
@@ -60,7 +59,7 @@ namespace MoistureLinkNeo.Tests
             File.WriteAllText(Path.Combine(app, "readme.txt"), "v3.12.2");
             string exe = Path.Combine(app, "MoistureLinkNeo.exe"), home = Path.Combine(_root, "home");
             Directory.CreateDirectory(home);
-            // HOME holds Mono's registry (~/.mono/registry): the copies get their own.
+            // Mono's registry is in $HOME/.mono: the copies get their own.
             var psi = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
             psi.EnvironmentVariables["HOME"] = home;
             Own(new Killer(app));
@@ -68,7 +67,7 @@ namespace MoistureLinkNeo.Tests
             Assert.True(AppHost.WaitFor(() => Killer.Find(app).Any(), 10000), "terminal copy did not start");
             string log = Path.Combine(h.Dir, "MoistureLinkNeo", "logs", "updater.log");
             string realHome = Environment.GetEnvironmentVariable("HOME");
-            Environment.SetEnvironmentVariable("HOME", home);   // for MLN-Updater and the terminal it restarts
+            Environment.SetEnvironmentVariable("HOME", home);   // inherited by MLN-Updater and the restarted terminal
             try { UpdateEngine.LaunchUpdater(stage, app, exe, old.Id, log); }
             finally { Environment.SetEnvironmentVariable("HOME", realHome); }
             old.Kill();
@@ -117,10 +116,9 @@ namespace MoistureLinkNeo.Tests
         public void VerifyRejectsWrongHashesAndExtractStagesTheFiles()
         {
             AppHost.UseDataDir(Path.Combine(_root, "data"));
-            var srv = Own(new RangeServer(Path.Combine(_root, "www")));
-            var info = Pkg.Make(srv, "4.1.0", new Dictionary<string, byte[]> {
+            var info = Pkg.Make(_root, "http://127.0.0.1", "4.1.0", new Dictionary<string, byte[]> {
                 ["MoistureLinkNeo.exe"] = Utf8("exe"), ["sub/a.dll"] = Utf8("a") });
-            string zip = Path.Combine(srv.Dir, "MLN-v4.1.0.zip");
+            string zip = Path.Combine(_root, "MLN-v4.1.0.zip");
             Assert.True(UpdateEngine.VerifyZip(zip, info));
             string good = info.Sha256;
             info.Sha256 = new string('0', 64);
@@ -144,22 +142,23 @@ namespace MoistureLinkNeo.Tests
             Assert.False(UpdateEngine.VerifyFiles(stage, info));
         }
 
+        static UpdateInfo Parse(string json) => UpdateInfo.Parse(json.Replace('\'', '"'));
+
         [Fact]
         public void ManifestParseRules()
         {
-            var u = UpdateInfo.Parse("{\"version\":\"3.13.0\",\"url\":\"http://127.0.0.1/x.zip\",\"notes\":\"n\",\"size\":12.5," +
-                "\"sha256\":\" ABCD \",\"files\":[{\"path\":\"lang\\\\a.dll\",\"sha256\":\"FF\"},{\"path\":\"lang/a.dll\",\"sha256\":\"EE \"}," +
-                "{\"path\":\"\",\"sha256\":\"11\"},{\"path\":\"b\",\"sha256\":\"\"}]}");
+            var u = Parse("{'version':'3.13.0','url':'http://127.0.0.1/x.zip','size':12.5,'sha256':' ABCD ','files':[" +
+                "{'path':'lang\\\\a.dll','sha256':'FF'},{'path':'lang/a.dll','sha256':'EE '},{'path':'','sha256':'1'},{'path':'b','sha256':''}]}");
             Assert.Equal("abcd", u.Sha256);
-            Assert.Equal(0, u.Size);                                        // not a whole number
-            Assert.Equal("ee", Assert.Single(u.Files, kv => kv.Key == "lang/a.dll").Value);   // '\' → '/', last wins
-            Assert.Single(u.Files);                                         // empty path or hash skipped
-            Assert.Equal(7, UpdateInfo.Parse("{\"version\":\"1\",\"url\":\"u\",\"size\":7}").Size);
-            Assert.Throws<FormatException>(() => UpdateInfo.Parse("{\"version\":\" \",\"url\":\"u\"}"));
-            Assert.Throws<KeyNotFoundException>(() => UpdateInfo.Parse("{\"version\":\"1\"}"));
-            Assert.Throws<KeyNotFoundException>(() => UpdateInfo.Parse("{\"version\":\"1\",\"url\":\"u\",\"files\":[{\"path\":\"a\"}]}"));
-            Assert.Throws<InvalidOperationException>(() => UpdateInfo.Parse("{\"version\":1,\"url\":\"u\"}"));
-            Assert.ThrowsAny<System.Text.Json.JsonException>(() => UpdateInfo.Parse("not json"));
+            Assert.Equal(0, u.Size);                                           // not a whole number
+            Assert.Equal("ee", Assert.Single(u.Files, kv => kv.Key == "lang/a.dll").Value);   // backslash → '/', last wins
+            Assert.Single(u.Files);                                            // empty path or hash skipped
+            Assert.Equal(7, Parse("{'version':'1','url':'u','size':7}").Size);
+            Assert.Throws<FormatException>(() => Parse("{'version':' ','url':'u'}"));
+            Assert.Throws<KeyNotFoundException>(() => Parse("{'version':'1'}"));
+            Assert.Throws<KeyNotFoundException>(() => Parse("{'version':'1','url':'u','files':[{'path':'a'}]}"));
+            Assert.Throws<InvalidOperationException>(() => Parse("{'version':1,'url':'u'}"));
+            Assert.ThrowsAny<System.Text.Json.JsonException>(() => Parse("not json"));
         }
 
         // ---------------- mail ----------------
@@ -245,16 +244,16 @@ namespace MoistureLinkNeo.Tests
     static class Pkg
     {
         public static string Sha(byte[] b) { using var s = SHA256.Create(); return BitConverter.ToString(s.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
-        public static UpdateInfo Make(RangeServer srv, string ver, Dictionary<string, byte[]> files)
+        public static UpdateInfo Make(RangeServer srv, string ver, Dictionary<string, byte[]> files) => Make(srv.Dir, srv.Base, ver, files);
+        public static UpdateInfo Make(string dir, string url, string ver, Dictionary<string, byte[]> files)
         {
-            string name = "MLN-v" + ver + ".zip", zip = Path.Combine(srv.Dir, name);
+            string name = "MLN-v" + ver + ".zip", zip = Path.Combine(dir, name);
             using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
                 foreach (var kv in files) using (var s = z.CreateEntry(kv.Key).Open()) s.Write(kv.Value, 0, kv.Value.Length);
             var data = File.ReadAllBytes(zip);
-            string json = "{\"version\":\"" + ver + "\",\"url\":\"" + srv.Base + "/" + name + "\",\"notes\":\"test\",\"size\":" + data.Length +
-                ",\"sha256\":\"" + Sha(data) + "\",\"files\":[" + string.Join(",", files.Select(kv =>
-                "{\"path\":\"" + kv.Key + "\",\"sha256\":\"" + Sha(kv.Value) + "\"}")) + "]}";
-            File.WriteAllText(Path.Combine(srv.Dir, "manifest.json"), json);
+            string json = ("{'version':'" + ver + "','url':'" + url + "/" + name + "','notes':'test','size':" + data.Length + ",'sha256':'" +
+                Sha(data) + "','files':[" + string.Join(",", files.Select(kv => "{'path':'" + kv.Key + "','sha256':'" + Sha(kv.Value) + "'}")) + "]}").Replace('\'', '"');
+            File.WriteAllText(Path.Combine(dir, "manifest.json"), json);
             return UpdateInfo.Parse(json);
         }
     }
@@ -263,11 +262,9 @@ namespace MoistureLinkNeo.Tests
     sealed class RangeServer : IDisposable
     {
         readonly HttpListener _l = new HttpListener();
-        public readonly string Dir;
-        public readonly string Base;
+        public readonly string Dir, Base;
         public volatile bool IgnoreRange;
-        /// <summary>Range header of each zip request ("" when none).</summary>
-        public readonly List<string> Ranges = new List<string>();
+        public readonly List<string> Ranges = new List<string>();   // Range header of each zip request ("" when none)
 
         public RangeServer(string dir)
         {
@@ -343,33 +340,25 @@ namespace MoistureLinkNeo.Tests
         public void Dispose() { try { if (!_p.HasExited) { _p.Kill(); _p.WaitForExit(5000); } } catch { } }
     }
 
-    /// <summary>A few header and attachment readers for the saved .eml files (RFC 2047 words decoded).</summary>
+    /// <summary>Header (RFC 2047 words decoded; Mono writes UTF-8) and attachment readers for saved .eml files.</summary>
     static class Eml
     {
         public static string Header(string eml, string name)
         {
             string head = Regex.Replace(eml.Substring(0, eml.IndexOf("\r\n\r\n")), @"\r\n[ \t]+", " ");
-            var m = Regex.Match(head, "^" + name + @":[ \t]*(.*?)\r?$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
-            if (!m.Success) return null;
-            // Adjacent encoded words join without the space between them.
-            string v = Regex.Replace(m.Groups[1].Value.Trim(), @"\?=\s+=\?", "?==?");
-            var sb = new StringBuilder(); var bytes = new List<byte>(); Encoding enc = Encoding.UTF8; int at = 0;
-            void Flush() { sb.Append(enc.GetString(bytes.ToArray())); bytes.Clear(); }
-            foreach (Match w in Regex.Matches(v, @"=\?([^?]+)\?([BbQq])\?([^?]*)\?="))
+            string v = Regex.Replace(Regex.Match(head, "^" + name + @":[ \t]*(.*?)\r?$", RegexOptions.Multiline | RegexOptions.IgnoreCase)
+                .Groups[1].Value.Trim(), @"\?=\s+=\?", "?==?");
+            var b = new List<byte>(); int at = 0;
+            foreach (Match w in Regex.Matches(v, @"=\?[^?]+\?([BbQq])\?([^?]*)\?="))
             {
-                if (w.Index > at) { Flush(); sb.Append(v, at, w.Index - at); }
-                enc = Encoding.GetEncoding(w.Groups[1].Value);
-                string t = w.Groups[3].Value;
-                if (char.ToUpperInvariant(w.Groups[2].Value[0]) == 'B') bytes.AddRange(Convert.FromBase64String(t));
-                else for (int i = 0; i < t.Length; i++)
-                    {
-                        if (t[i] == '=') { bytes.Add(Convert.ToByte(t.Substring(i + 1, 2), 16)); i += 2; }
-                        else bytes.Add(t[i] == '_' ? (byte)' ' : (byte)t[i]);
-                    }
+                b.AddRange(Encoding.UTF8.GetBytes(v.Substring(at, w.Index - at)));
+                string t = w.Groups[2].Value;
+                b.AddRange(char.ToUpper(w.Groups[1].Value[0]) == 'B' ? Convert.FromBase64String(t) : Regex.Replace(t.Replace('_', ' '),
+                    "=([0-9A-Fa-f]{2})", x => ((char)Convert.ToByte(x.Groups[1].Value, 16)).ToString()).Select(c => (byte)c));
                 at = w.Index + w.Length;
             }
-            Flush();
-            return sb.Append(v.Substring(at)).ToString().Replace("\"", "").Trim();
+            b.AddRange(Encoding.UTF8.GetBytes(v.Substring(at)));
+            return Encoding.UTF8.GetString(b.ToArray());
         }
 
         /// <summary>The base64 body of the first part whose Content-Type is type.</summary>
@@ -377,13 +366,12 @@ namespace MoistureLinkNeo.Tests
         {
             int i = eml.IndexOf("Content-Type: " + type, StringComparison.OrdinalIgnoreCase);
             Assert.True(i >= 0, "no " + type + " part");
-            int body = eml.IndexOf("\r\n\r\n", i) + 4, end = eml.IndexOf("\r\n--", body);
-            return Convert.FromBase64String(eml.Substring(body, end - body));
+            int body = eml.IndexOf("\r\n\r\n", i) + 4;
+            return Convert.FromBase64String(eml.Substring(body, eml.IndexOf("\r\n--", body) - body));
         }
     }
 
-    /// <summary>Ends, at the end of a test, every process running a program from folder (the
-    /// terminal copy and the one MLN-Updater restarts).</summary>
+    /// <summary>Ends every terminal running from folder (the copy and the one MLN-Updater restarts).</summary>
     sealed class Killer : IDisposable
     {
         readonly string _dir;
@@ -392,7 +380,7 @@ namespace MoistureLinkNeo.Tests
         {
             var found = new List<int>();
             foreach (var p in Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(n => n.All(char.IsDigit)))
-                try { if (File.ReadAllText("/proc/" + p + "/cmdline").Contains(Path.Combine(dir, "MoistureLinkNeo.exe"))) found.Add(int.Parse(p)); } catch { }
+                try { if (File.ReadAllText("/proc/" + p + "/cmdline").Split('\0').ElementAtOrDefault(1) == Path.Combine(dir, "MoistureLinkNeo.exe")) found.Add(int.Parse(p)); } catch { }
             return found;
         }
         public void Dispose() { foreach (var id in Find(_dir)) try { Process.GetProcessById(id).Kill(); } catch { } }
