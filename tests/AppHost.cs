@@ -91,7 +91,8 @@ namespace MoistureLinkNeo.Tests
         }
 
         /// <summary>Open forms other than the main window (dialogs, message boxes).</summary>
-        public List<Form> Dialogs() => Ui(() => Application.OpenForms.Cast<Form>().Where(f => f != Form).ToList());
+        /// <summary>OpenForms is process-wide: a form made on another host's thread is not ours.</summary>
+        public List<Form> Dialogs() => Ui(() => Application.OpenForms.Cast<Form>().Where(f => f != Form && !f.InvokeRequired).ToList());
 
         /// <summary>Waits up to ms for a dialog of type T (or whose type name contains T's name) to open.</summary>
         public T WaitDialog<T>(int ms = 10000) where T : Form
@@ -144,7 +145,10 @@ namespace MoistureLinkNeo.Tests
             try
             {
                 foreach (var d in Dialogs()) Ui(() => d.Close());
-                Ui(() => Form.Close());
+                Form.BeginInvoke(new Action(() => Form.Close()));
+                // A modal box still open keeps the loop alive: end the thread's loops outright, since
+                // Mono's X11 driver hangs when several UI threads are left pumping.
+                if (!_thread.Join(5000)) Form.BeginInvoke(new Action(Application.ExitThread));
             }
             catch { }
             _thread?.Join(10000);

@@ -80,7 +80,6 @@ namespace QuestPDF.Fluent
         /// <summary>Two passes: the first counts the pages (for TotalPages), the second draws them.</summary>
         public void GeneratePdf(string path)
         {
-            if (Settings.License == null) throw new InvalidOperationException("QuestPDF: set QuestPDF.Settings.License before generating a document.");
             lock (Gate)
             {
                 if (GlobalFontSettings.FontResolver == null) GlobalFontSettings.FontResolver = FontChain.Instance;
