@@ -13,12 +13,12 @@ namespace MoistureLinkNeo.Tests
         /// <summary>One simulator process (it owns its socat pair; killing it removes the port).</summary>
         sealed class Sim : IDisposable
         {
-            readonly string _port; readonly double _speed; Process _p;
-            public Sim(string port, double speed) { _port = port; _speed = speed; Start(); }
+            readonly string _port; readonly double _speed, _sample; Process _p;
+            public Sim(string port, double speed, double sample = 5) { _port = port; _speed = speed; _sample = sample; Start(); }
             public void Start()
             {
                 string script = Path.Combine(Path.GetDirectoryName(Here()), "..", "stubs", "instrument", "sim.py");
-                _p = Process.Start(new ProcessStartInfo("python3", $"{script} {_port} --speed {_speed} --sample 5 --water 0.2") { UseShellExecute = false });
+                _p = Process.Start(new ProcessStartInfo("python3", $"{script} {_port} --speed {_speed} --sample {_sample} --water 0.2") { UseShellExecute = false });
                 Assert.True(AppHost.WaitFor(() => File.Exists(_port), 5000), "simulator port did not appear");
             }
             public void Stop()
@@ -174,6 +174,71 @@ namespace MoistureLinkNeo.Tests
             sim.Start();
             Assert.True(AppHost.WaitFor(() => !h.Field<bool>("_linkLost") && (DateTime.Now - h.Field<DateTime>("_lastRx")).TotalSeconds < 1, 10000), "not reconnected");
             Assert.True(AppHost.WaitFor(() => Text(h, "_lblComm") == Lang.T("CommOK"), 3000));
+        }
+        [Fact]
+        public void CalibrationWizard_StartsConfirmsThreeGatedSteps_AndExits()
+        {
+            using var sim = new Sim(PortA, 1);
+            using var h = AppHost.Start();
+            Connect(h, PortA);
+            h.Call("SwitchTab", 2);
+            var p = h.Field<CalibrationPanel>("_calibPanel");
+            T F<T>(string n) => h.Ui(() => UserInput.Get<T>(p, n));
+            var main = F<RoundedButton>("_btnMain");
+            h.Ui(() => { F<NumericUpDown>("_numA").Value = 40; F<NumericUpDown>("_numB").Value = 80; });
+            h.Ui(() => UserInput.Click(main));
+            // Steps 1..3 put 0 g, weight a (register 72) and weight b (75) on the simulated pan.
+            foreach (var (step, grams) in new[] { (1, 0.0), (2, 40.0), (3, 80.0) })
+            {
+                Assert.True(AppHost.WaitFor(() => F<int>("_step") == step && !F<bool>("_busy"), 8000), "step " + step + " not reached");
+                Assert.False(h.Ui(() => main.Enabled));                      // gate closed until the weight settles
+                Assert.Equal(step + " / 4", F<Label>("_lblStepCount").Text);
+                Assert.True(AppHost.WaitFor(() => h.Ui(() => main.Enabled), 10000), "gate did not open at step " + step);
+                Assert.InRange(h.Field<DeviceStatus>("_lastStatus").CurWeight, grams - 0.001, grams + 0.001);
+                Assert.EndsWith("%", h.Ui(() => F<Label>("_lblDelayVal").Text));  // live delay from address 67
+                h.Ui(() => UserInput.Click(main));
+            }
+            Assert.True(AppHost.WaitFor(() => F<int>("_step") == 4 && h.Ui(() => main.Enabled), 8000), "wizard did not finish");
+            Assert.Equal(Lang.T("CalibClose"), h.Ui(() => main.Text));
+            h.Ui(() => UserInput.Click(main));
+            Assert.True(AppHost.WaitFor(() => F<int>("_step") == 0 && !F<bool>("_busy"), 8000), "exit not read back");
+            Assert.Equal(Lang.T("CalibStart"), h.Ui(() => main.Text));
+            Assert.Equal("0 / 4", F<Label>("_lblStepCount").Text);
+            Assert.False(h.Ui(() => F<RoundedButton>("_btnExit").Enabled));
+            Assert.Equal(Lang.T("CalibExitOk"), F<Label>("_lblDiag").Text);
+            Assert.True(AppHost.WaitFor(() => Math.Abs(h.Field<DeviceStatus>("_lastStatus").CurWeight - 5) < 0.001, 5000)); // sample back
+        }
+
+        [Fact]
+        public void TwoInstruments_SwitchActive_OtherCollectsInBackground_ListSaved()
+        {
+            const string PortB = "/dev/ttyUSB6", PortC = "/dev/ttyUSB7";
+            using var b = new Sim(PortB, 1);
+            using var c = new Sim(PortC, 1, 8);
+            using var h = AppHost.Start();
+            Connect(h, PortB);
+            Connect(h, PortC);
+            var devs = h.Field<List<DeviceContext>>("_devices");
+            Assert.Equal(new[] { PortB, PortC }, devs.Select(d => d.PortName));
+            Assert.Same(devs[1], h.Field<DeviceContext>("_active"));           // a new connection becomes the active one
+            Assert.True(AppHost.WaitFor(() => Text(h, "cardWeightVal").StartsWith("8.0"), 5000));
+
+            h.Call("SwitchTab", 4);
+            h.Ui(() => h.Field<ListBox>("_lstDev").SelectedIndex = 0);
+            h.Ui(() => UserInput.Click(h.Field<RoundedButton>("_btnDevSwitch")));
+            Assert.Same(devs[0], h.Field<DeviceContext>("_active"));
+            Assert.True(AppHost.WaitFor(() => Text(h, "cardWeightVal").StartsWith("5.0"), 5000));
+            var rx = devs[1].LastRx;
+            Assert.True(AppHost.WaitFor(() => devs[1].LastRx > rx && devs[1].LastStatus?.CurWeight > 7.99, 5000), "inactive device not polled");
+            Assert.Equal(2, h.Ui(() => h.Field<ComboBox>("_cmbDevice").Items.Count));
+
+            // The list (ports, aliases, the active one) goes to config.txt when an alias is renamed.
+            h.Ui(() => { h.Field<ListBox>("_lstDev").SelectedIndex = 1; h.Field<TextBox>("_txtDevAlias").Text = "Oven B"; });
+            h.Ui(() => UserInput.Click(h.Field<RoundedButton>("_btnDevRename")));
+            var cfg = File.ReadAllLines(h.DataPath("config.txt"));
+            Assert.Contains("dev_ports=" + PortB + "," + PortC, cfg);
+            Assert.Contains("dev_alias_" + PortC + "=Oven B", cfg);
+            Assert.Contains("dev_last=" + PortB, cfg);
         }
     }
 }

@@ -72,6 +72,28 @@ namespace MoistureLinkNeo.Tests
         }
 
         [Fact]
+        public void StartShowsTheTrialNoticeOnce_AndAnExpiredTrialIsLockedOut()
+        {
+            var h = AppHost.Start(dismissNotice: false);
+            try
+            {
+                var notice = h.CloseDialogs(5000);
+                Assert.Contains(notice, t => t.Contains(Lang.F("TrialNoticeBody", 29, License.MachineCode)));
+                Assert.EndsWith(Lang.F("TrialTitleFmt", 29), h.Ui(() => h.Form.Text));
+            }
+            finally { h.Dispose(); }
+            using (var again = AppHost.Start(dir: h.Dir, dismissNotice: false))
+                Assert.Empty(again.CloseDialogs(2000));                 // shown once only
+
+            WriteReg(DateTime.Today.AddDays(-31), DateTime.Today.AddDays(-1));
+            using var locked = AppHost.Start(dir: h.Dir, dismissNotice: false);
+            var act = locked.WaitDialog<ActivationForm>();
+            locked.Ui(() => act.Close());
+            Assert.Contains(locked.CloseDialogs(5000), t => t.Contains(Lang.T("LicLockedTip")));
+            Assert.True(AppHost.WaitFor(() => locked.Form.IsDisposed, 5000));   // not usable: the window closes
+        }
+
+        [Fact]
         public void ActivationShowsItsOwnMessageForEachFailure()
         {
             using var h = AppHost.Start();
