@@ -207,6 +207,7 @@ namespace MoistureLinkNeo.Tests
             Assert.False(h.Ui(() => F<RoundedButton>("_btnExit").Enabled));
             Assert.Equal(Lang.T("CalibExitOk"), F<Label>("_lblDiag").Text);
             Assert.True(AppHost.WaitFor(() => Math.Abs(h.Field<DeviceStatus>("_lastStatus").CurWeight - 5) < 0.001, 5000)); // sample back
+            Assert.Empty(h.Dialogs());
         }
 
         [Fact]
@@ -239,6 +240,7 @@ namespace MoistureLinkNeo.Tests
             Assert.Contains("dev_ports=" + PortB + "," + PortC, cfg);
             Assert.Contains("dev_alias_" + PortC + "=Oven B", cfg);
             Assert.Contains("dev_last=" + PortB, cfg);
+            Assert.Empty(h.Dialogs());
         }
     }
 }
