@@ -222,7 +222,8 @@ namespace MoistureLinkNeo.Tests
             Assert.Equal(Lang.T("ReqNeedMail"), Send("138-0000-0000", "buyer@acme"));
             Send("138-0000-0000", "buyer@acme.example");
             var eml = mail.WaitOne();
-            Assert.True(AppHost.WaitFor(() => h.Ui(() => req.IsDisposed || !req.Visible), 10000), "request form still open");
+            // Disposed once ActivationForm has handled the OK (the label is set before the using ends).
+            Assert.True(AppHost.WaitFor(() => h.Ui(() => req.IsDisposed), 10000), "request form still open");
             Assert.Equal(Lang.F("ReqSentFmt", "buyer@acme.example"), h.Ui(() => UiX.Get<Label>(act, "_lblMsg").Text));
             Assert.Equal("[" + Lang.T("ReqMailTag") + "] Acme 公司 - " + License.MachineCode, Eml.Header(eml, "Subject"));
             Assert.Equal("buyer@acme.example", Eml.Header(eml, "Reply-To"));

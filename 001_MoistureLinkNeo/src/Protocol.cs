@@ -52,8 +52,8 @@ public static class Protocol
     /// <summary>失重率档位对应的秒值（界面 RateTexts 的九档）。</summary>
     public static readonly int[] LOSS_RATE_SECS = { 10, 20, 40, 50, 60, 90, 120, 140, 160 };
 
-    /// <summary>分步加热各段失重时间档位对应的秒值。</summary>
-    public static readonly int[] STAGE_LOSS_SECS = { 10, 20, 40, 50, 60, 90, 120, 140, 160 };
+    /// <summary>分步加热各段失重时间档位对应的秒值（与失重率同九档）。</summary>
+    public static readonly int[] STAGE_LOSS_SECS = LOSS_RATE_SECS;
 
     /// <summary>地址 90 写入档位序号（true）还是秒值（false）。本机写秒值。</summary>
     public const bool ADDR90_WRITE_INDEX = false;
